@@ -1,0 +1,20 @@
+using System.Collections.Generic;
+
+namespace PriveZo
+{
+    /// <summary>
+    /// Keys and value names are passed as strings; Get returns a boxed value.
+    /// </summary>
+    public interface IRegistry
+    {
+        object Get(string key, string name);
+
+        IDictionary<string, object> Values(string key);
+
+        void Set(string key, string name, object value);
+
+        void Delete(string key, string name);
+
+        void DeleteKey(string key);
+    }
+}

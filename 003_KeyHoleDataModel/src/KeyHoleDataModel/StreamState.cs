@@ -1,0 +1,12 @@
+namespace KeyHoleDataModel
+{
+    public enum StreamState
+    {
+        SignedOut,
+        Idle,
+        Connecting,
+        Open,
+        WaitingForApproval,
+        Failed
+    }
+}
