@@ -122,9 +122,9 @@ public class TableOfDataImpl
     public List<TableElement> MakeEmptyCellDiiferencesByRows(TableOfDataImpl other)
     {
         List<TableElement> diffs = new List<TableElement>();
-        for (int row = 0; row < Math.Min(Rows, other.Rows); row++)
+        for (int row = Math.Min(Rows, other.Rows); row < Math.Max(Rows, other.Rows); row++)
         {
-            for (int col = Math.Min(Cols, other.Cols); col < Math.Max(Cols, other.Cols); col++)
+            for (int col = 0; col < other.Cols; col++)
             {
                 diffs.Add(other.Value(row, col));
             }

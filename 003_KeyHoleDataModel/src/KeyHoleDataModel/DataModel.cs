@@ -99,6 +99,9 @@ namespace KeyHoleDataModel
         
         [System.Runtime.Serialization.EnumMemberAttribute(Value = "ChannelRenamed")]
         ChannelRenamed = 8,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute(Value = "CheckOnline")]
+        CheckOnline = 9,
     }
     
     [System.CodeDom.Compiler.GeneratedCodeAttribute("NJsonSchema", "11.6.1.0 (Newtonsoft.Json v13.0.0.0)")]

@@ -330,7 +330,7 @@ namespace KeyHoleDataModel
 
         // Sends a request and returns (result, (code, message)). result is the deserialized response on success; code is
         // "ok" on success or an error code otherwise, where the code and message mirror the server's {"code","detail"} body when one is present.
-        public static async Task<(T? result, (string code, string message) error)> SendAsync<T>(HttpMethod method, string baseURL, string path, object? body, string? accessToken) where T : class
+        public static async Task<(T? result, (string Code, string Message) error)> SendAsync<T>(HttpMethod method, string baseURL, string path, object? body, string? accessToken = null) where T : class
         {
             try
             {
@@ -380,7 +380,7 @@ namespace KeyHoleDataModel
         public static async Task<LoginMessage> Login(LoginRequest loginRequest, string BaseURL)
         {
             var (result, error) = await SendAsync<LoginMessage>(HttpMethod.Post, BaseURL, LOGIN_PATH, loginRequest, null);
-            return result ?? new LoginMessage{email = loginRequest.email, success = false, code = error.code, message = error.message};
+            return result ?? new LoginMessage{email = loginRequest.email, success = false, code = error.Code, message = error.Message};
         }
         public static async Task<AssetList> AssetList(string accessToken, string BaseURL)
         {
@@ -398,13 +398,13 @@ namespace KeyHoleDataModel
                 return new UserStatus { error = true, message = "Not signed in" };
             }
             var (result, error) = await SendAsync<UserStatus>(HttpMethod.Get, BaseURL, STATUS, null, accessToken);
-            return result ?? new UserStatus { error = true, message = error.message };
+            return result ?? new UserStatus { error = true, message = error.Message };
         }
 
         public static async Task<WebSocketConnectionResponse> RequestStream(WebSocketConnectionRequest req, string BaseURL, string accessToken)
         {
             var (result, error) = await SendAsync<WebSocketConnectionResponse>(HttpMethod.Post, BaseURL, REQUEST_STREAM_PATH, req, accessToken);
-            return result ?? new WebSocketConnectionResponse { Success = false, Message = error.message };
+            return result ?? new WebSocketConnectionResponse { Success = false, Message = error.Message };
         }
 
         /// <summary>
