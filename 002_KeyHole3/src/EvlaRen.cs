@@ -69,8 +69,8 @@ internal static class EvlaRen
         {
             Cache = new FileStreamCache(
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EvlaRen", "cache"),
-                Protect: b => ProtectedData.Protect(b, CacheEntropy, DataProtectionScope.CurrentUser),
-                Unprotect: b => ProtectedData.Unprotect(b, CacheEntropy, DataProtectionScope.CurrentUser)),
+                protect: b => ProtectedData.Protect(b, CacheEntropy, DataProtectionScope.CurrentUser),
+                unprotect: b => ProtectedData.Unprotect(b, CacheEntropy, DataProtectionScope.CurrentUser)),
             CacheUser = settings.Email
         };
         // The saved-session lookup below is keyed by this server, so a token saved for a different

@@ -454,7 +454,7 @@ internal static class SignInPrompts
     /// <summary>
     /// A sign-in problem: offers sign-in again and the password reset page.
     /// </summary>
-    public static void SessionProblem(string code, string message, bool duringSession)
+    public static void SessionProblem(string code, string message, bool clearedStoredSession)
     {
         string key = code ?? "";
         // The same problem code is not queued again while a window is up; _lastProblem is updated
@@ -467,7 +467,7 @@ internal static class SignInPrompts
             // The check runs on Excel's thread when the window would open, since sign-in may have
             // succeeded while this waited in the queue.
             if (Hub.SignedIn) return;                        // signed in again in the meantime
-            var advice = LoginHelp.Describe(code, message, duringSession);
+            var advice = LoginHelp.Describe(code, message, clearedStoredSession);
 
             // Branded window rather than MessageBox, with a "Not now" choice
             // and a path back to sign-in later via the ribbon.

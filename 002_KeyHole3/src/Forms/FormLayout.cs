@@ -55,7 +55,7 @@ namespace KeyHole3.Forms
         }
 
         /// <summary>A wrapping note spanning the dialog, in a dimmer colour.</summary>
-        public static Label Note(string text, Color? color = null)
+        public static Label Note(string text = "", Color? color = null)
         {
             return new Label
             {
