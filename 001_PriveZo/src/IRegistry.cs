@@ -7,9 +7,9 @@ namespace PriveZo
     /// </summary>
     public interface IRegistry
     {
-        object Get(string key, string name);
+        object Get(string key, string name);                       // null if absent
 
-        IDictionary<string, object> Values(string key);
+        IDictionary<string, object> Values(string key);            // {} if absent
 
         void Set(string key, string name, object value);
 

@@ -11,8 +11,6 @@ using Microsoft.Win32;
 namespace PriveZo
 {
     // -- Pure logic (no Windows, no UI) ---------------------------------------
-    public enum Bitness { X86, X64 }
-
     public sealed class ExcelInfo
     {
         public string ExePath { get; set; } = "";
@@ -237,16 +235,6 @@ namespace PriveZo
             // The date uses local time in the yyyyMMdd form, e.g. 20240131 style digits.
             reg.Set(UninstallKey, "InstallDate", DateTime.Now.ToString("yyyyMMdd"));
         }
-    }
-
-    // -- Injectable registry for the logic layer (production: WindowsRegistry) -----
-    public interface IRegistry
-    {
-        object Get(string key, string name);                       // null if absent
-        IDictionary<string, object> Values(string key);            // {} if absent
-        void Set(string key, string name, object value);
-        void Delete(string key, string name);
-        void DeleteKey(string key);
     }
 
     // -- Windows glue --------------------------------------------------------
