@@ -24,23 +24,21 @@ public sealed class Connection
     public WebSocket Socket { get; }
     public Account Account { get; }
     public long Sequence;
-    private readonly SemaphoreSlim _sending = new(1, 1);
+    private Task _sending = Task.CompletedTask;
 
-    /// <summary>Sends one text message; a socket that has gone is skipped.</summary>
-    public async Task SendAsync(string text)
-    {
-        await _sending.WaitAsync();
-        try { await Socket.SendAsync(System.Text.Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, CancellationToken.None); }
-        catch (Exception) { }
-        finally { _sending.Release(); }
-    }
+    /// <summary>Queues a text message; messages go out in the order they were queued.</summary>
+    public void Post(string text) => Then(() => Socket.SendAsync(System.Text.Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, CancellationToken.None));
 
-    public async Task CloseAsync(WebSocketCloseStatus code, string reason)
+    /// <summary>Queues the close, after the messages queued before it.</summary>
+    public void Close(WebSocketCloseStatus code, string reason) => Then(() => Socket.CloseOutputAsync(code, reason, CancellationToken.None));
+
+    /// <summary>Completes once everything queued so far has gone.</summary>
+    public Task Sent { get { lock (this) return _sending; } }
+
+    private void Then(Func<Task> send)
     {
-        await _sending.WaitAsync();
-        try { await Socket.CloseOutputAsync(code, reason, CancellationToken.None); }
-        catch (Exception) { }
-        finally { _sending.Release(); }
+        // A socket that has gone is skipped, so one failure never stops the queue.
+        lock (this) _sending = _sending.ContinueWith(async _ => { try { await send(); } catch (Exception) { } }).Unwrap();
     }
 }
 

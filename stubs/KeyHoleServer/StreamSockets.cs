@@ -22,7 +22,6 @@ public static class StreamSockets
         Connection? me = null;
         Stream? stream = null;
         string refusal;
-        var greetings = new List<string>();
         lock (state.Lock)
         {
             stream = signOn == null ? null : state.Find(signOn.StreamId);
@@ -31,38 +30,38 @@ public static class StreamSockets
                 : stream == null ? "Unknown stream"
                 : publishing ? (stream.Owner == account ? "" : "Only the owner publishes a stream")
                 : stream.MayListen(account) ? "" : "Waiting for the owner's approval";
+            // Everything a socket is sent is queued under the lock, so it arrives in the order
+            // the stream changed: a joining listener's whole table comes before later changes.
             if (refusal.Length == 0)
             {
                 me = new Connection(socket, account!);
+                me.Post(Message(new WebSocketConnectionResponse { Success = true, StreamId = stream!.Id }));
                 if (publishing)
                 {
-                    var replaced = stream!.Publisher;
+                    stream.Publisher?.Close(Replaced, "Another publisher took this stream");
                     stream.Publisher = me;
                     stream.Table.Clear();
-                    if (replaced != null) _ = replaced.CloseAsync(Replaced, "Another publisher took this stream");
                     Tell(stream.Listeners, ServiceAction.NewPublisherConnected);
                 }
                 else
                 {
-                    stream!.Listeners.Add(me);
-                    if (stream.Table.Updates > 0) greetings.Add(WholeTable(stream));
-                    if (stream.Publisher != null) greetings.Add(Info(ServiceAction.CheckOnline));
+                    stream.Listeners.Add(me);
+                    if (stream.Table.Rows > 0) me.Post(WholeTable(stream));
+                    if (stream.Publisher != null) me.Post(Info(ServiceAction.CheckOnline));
                 }
             }
         }
-        var answer = new WebSocketConnectionResponse { Success = me != null, Message = refusal, StreamId = stream?.Id ?? default };
         if (me == null)
         {
+            var answer = new WebSocketConnectionResponse { Message = refusal, StreamId = stream?.Id ?? default };
             await socket.SendAsync(Encoding.UTF8.GetBytes(Message(answer)), WebSocketMessageType.Text, true, CancellationToken.None);
             await socket.CloseAsync(WebSocketCloseStatus.PolicyViolation, refusal, CancellationToken.None);
             return;
         }
-        await me.SendAsync(Message(answer));
-        foreach (var greeting in greetings) await me.SendAsync(greeting);
         try
         {
             for (var text = await ReceiveAsync(socket); text != null; text = await ReceiveAsync(socket))
-                await OnMessageAsync(state, stream!, me, text);
+                OnMessage(state, stream!, me, text);
         }
         catch (WebSocketException) { }
         finally
@@ -77,18 +76,18 @@ public static class StreamSockets
                 }
             }
         }
-        if (socket.State == WebSocketState.CloseReceived)
-            await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
+        if (socket.State == WebSocketState.CloseReceived) me.Close(WebSocketCloseStatus.NormalClosure, "");
+        await me.Sent;
     }
 
-    private static async Task OnMessageAsync(ServerState state, Stream stream, Connection me, string text)
+    private static void OnMessage(ServerState state, Stream stream, Connection me, string text)
     {
         WebSocketData data;
         try { data = KeyHoleWebSocketUtilities.Parse(text); }
         catch (Exception) { return; }
         if (data.payload is HeartBeat beat)
         {
-            await me.SendAsync(Message(new HeartBeat
+            me.Post(Message(new HeartBeat
             {
                 MyCurrentDateTime = KeyHoleWebSocketUtilities.UnixEpochTimeStamp(), IntervalSeconds = beat.IntervalSeconds,
                 MySeqNumber = Interlocked.Increment(ref me.Sequence), YourSeqNumber = beat.MySeqNumber, YourCurrentDateTime = beat.MyCurrentDateTime,
@@ -96,14 +95,12 @@ public static class StreamSockets
             return;
         }
         if (data.payload is not TableData table) return;
-        List<Connection> listeners;
         lock (state.Lock)
         {
             if (stream.Publisher != me) return;
             stream.Table.Apply(table);
-            listeners = stream.Listeners.ToList();
+            foreach (var listener in stream.Listeners) listener.Post(text);
         }
-        foreach (var listener in listeners) await listener.SendAsync(text);
     }
 
     /// <summary>A deleted stream: everyone on it is told and let go.</summary>
@@ -111,13 +108,13 @@ public static class StreamSockets
     {
         var everyone = stream.Listeners.Concat(stream.Publisher == null ? [] : [stream.Publisher]).ToList();
         Tell(everyone, ServiceAction.Destroyed);
-        foreach (var connection in everyone) _ = connection.CloseAsync(WebSocketCloseStatus.NormalClosure, "The stream was deleted");
+        foreach (var connection in everyone) connection.Close(WebSocketCloseStatus.NormalClosure, "The stream was deleted");
     }
 
     private static void Tell(IEnumerable<Connection> connections, ServiceAction action)
     {
         var text = Info(action);
-        foreach (var connection in connections.ToList()) _ = connection.SendAsync(text);
+        foreach (var connection in connections) connection.Post(text);
     }
 
     private static string Info(ServiceAction action) => Message(new ServiceInformation { Action = action });
