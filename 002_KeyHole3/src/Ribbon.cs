@@ -13,8 +13,6 @@ namespace KeyHole3;
 [ComVisible(true)]
 public sealed class Ribbon : ExcelRibbon
 {
-    private IRibbonUI? _ui;
-
     public override string GetCustomUI(string RibbonID) => """
         <customUI xmlns="http://schemas.microsoft.com/office/2009/07/customui" onLoad="OnLoad">
           <ribbon><tabs><tab id="evlaren" label="EvlaRen">
@@ -39,12 +37,8 @@ public sealed class Ribbon : ExcelRibbon
         </customUI>
         """;
 
-    public void OnLoad(IRibbonUI ui)
-    {
-        _ui = ui;
-        // Excel takes the invalidate on its own thread, whichever thread the change came from.
-        EvlaRen.UiChanged += () => ExcelAsyncUtil.QueueAsMacro(() => _ui.Invalidate());
-    }
+    // Excel takes the invalidate on its own thread, whichever thread the change came from.
+    public void OnLoad(IRibbonUI ui) => EvlaRen.UiChanged += () => ExcelAsyncUtil.QueueAsMacro(ui.Invalidate);
 
     public string GetLabel(IRibbonControl control)
     {
