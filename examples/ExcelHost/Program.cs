@@ -81,7 +81,6 @@ void Print(string title)
 sealed class RibbonUI : IRibbonUI
 {
     public void Invalidate() { }
-    public void InvalidateControl(string ControlID) { }
 }
 
-sealed record Control(string Id, string Tag = "") : IRibbonControl;
+sealed record Control(string Id) : IRibbonControl;

@@ -10,11 +10,9 @@ public abstract class ExcelRibbon
 public interface IRibbonUI
 {
     void Invalidate();
-    void InvalidateControl(string ControlID);
 }
 
 public interface IRibbonControl
 {
     string Id { get; }
-    string Tag { get; }
 }

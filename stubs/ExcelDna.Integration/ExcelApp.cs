@@ -19,9 +19,9 @@ public sealed class ExcelApp
     private readonly Dictionary<string, MethodInfo> _functions = new(StringComparer.OrdinalIgnoreCase);
     private readonly List<IExcelAddIn> _addIns = new();
 
-    public static ExcelApp Start(bool visible = false)
+    public static ExcelApp Start()
     {
-        Current = new ExcelApp { Visible = visible };
+        Current = new ExcelApp();
         return Current;
     }
 
@@ -36,11 +36,10 @@ public sealed class ExcelApp
     public Range ActiveCell => Selection[1, 1];
     public Worksheet ActiveSheet => Selection.Worksheet;
     public RtdSettings RTD { get; } = new();
-    public bool Visible { get; set; }
 
-    /// <summary>An Excel with no window is not interactive.</summary>
-    public bool Interactive { get => Visible && _interactive; set => _interactive = value; }
-    private bool _interactive = true;
+    /// <summary>An Excel with no window is neither visible nor interactive.</summary>
+    public bool Visible => false;
+    public bool Interactive => false;
 
     public Range RangeOf(ExcelReference reference)
     {
@@ -160,7 +159,6 @@ public sealed class Items<T> : IEnumerable<T>
     public Items(Func<T, string> name) => _name = name;
 
     public T this[string name] => _items.First(i => string.Equals(_name(i), name, StringComparison.OrdinalIgnoreCase));
-    public int Count => _items.Count;
     public void Add(T item) => _items.Add(item);
     public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
@@ -285,12 +283,8 @@ public sealed class Range
     public Range this[int row, int column] => new(Worksheet, Row + row - 1, Column + column - 1, 1, 1);
     public ExcelReference Reference => new(Row - 1, Row + _rows - 2, Column - 1, Column + _columns - 2, Worksheet.SheetName);
 
-    /// <summary>The first cell's value; setting it fills every cell.</summary>
-    public object? Value
-    {
-        get => Worksheet.CellAt(Row, Column).Value;
-        set { foreach (var cell in All()) { cell.Value = value; cell.Formula = ""; } }
-    }
+    /// <summary>The first cell's value.</summary>
+    public object? Value => Worksheet.CellAt(Row, Column).Value;
 
     /// <summary>The first cell's formula, or its constant as text; text starting with = is a formula.</summary>
     public string Formula

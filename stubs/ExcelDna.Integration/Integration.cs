@@ -56,8 +56,6 @@ public interface IExcelAddIn
 public interface IExcelObserver
 {
     void OnNext(object value);
-    void OnError(Exception exception);
-    void OnCompleted();
 }
 
 public interface IExcelObservable
@@ -179,7 +177,5 @@ public static class ExcelAsyncUtil
         public object Value = ExcelError.ExcelErrorNA;
 
         public void OnNext(object value) { lock (this) Value = value; }
-        public void OnError(Exception exception) { lock (this) Value = ExcelError.ExcelErrorValue; }
-        public void OnCompleted() { }
     }
 }

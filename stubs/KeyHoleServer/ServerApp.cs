@@ -9,7 +9,7 @@ public static class ServerApp
 {
     /// <summary>
     /// Settings: Accounts (Email, Username, Password), from --accounts FILE or arguments;
-    /// TokenSeconds (access token lifetime, 3600); ApiPath ("api"); --urls as ASP.NET Core reads it.
+    /// TokenSeconds (access token lifetime, 3600); --urls as ASP.NET Core reads it.
     /// </summary>
     public static WebApplication Create(string[] args)
     {
@@ -21,7 +21,7 @@ public static class ServerApp
         var app = builder.Build();
         app.UseWebSockets();
 
-        var api = app.MapGroup("/" + builder.Configuration.GetValue("ApiPath", "api"));
+        var api = app.MapGroup("/api");
         api.MapPost("login_api", async (HttpRequest request) =>
         {
             var login = await Body<LoginRequest>(request);

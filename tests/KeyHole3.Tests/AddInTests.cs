@@ -104,10 +104,9 @@ public class AddInTests
     {
         public readonly SemaphoreSlim Invalidated = new(0);
         public void Invalidate() => Invalidated.Release();
-        public void InvalidateControl(string ControlID) => Invalidated.Release();
     }
 
-    sealed record Control(string Id, string Tag = "") : IRibbonControl;
+    sealed record Control(string Id) : IRibbonControl;
 
     [Fact]
     public void RibbonLabelsFollowTheSnapshot()

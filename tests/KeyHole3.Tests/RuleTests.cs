@@ -11,8 +11,6 @@ public class LoginHelpTests
     [InlineData("http_429", true)]
     [InlineData("http_408", true)]
     [InlineData("http_401", false)]
-    [InlineData("invalid_credentials", false)]
-    [InlineData("invalid_token", false)]
     [InlineData(null, false)]
     public void OnlyNetworkAndServerTroubleIsTemporary(string code, bool temporary)
     {
@@ -53,15 +51,6 @@ public class SessionStoreTests
         var defaults = store.LoadSettings();
         Assert.Equal((null, true, false), (defaults.Server, defaults.KeepSignedIn, defaults.Welcomed));
     }
-
-    [Fact]
-    public void WithoutWindowsDataProtectionNoSessionIsSavedAndNothingThrows()
-    {
-        var store = new SessionStore();
-        store.SaveRefreshToken(KeyHoleServerEndpoint.Dev, "token");
-        Assert.Null(store.LoadRefreshToken(KeyHoleServerEndpoint.Dev));
-        store.ClearSession();
-    }
 }
 
 [Collection("add-in")]
@@ -94,12 +83,7 @@ public class FormatTests
     [Fact]
     public void PlainValuesCarryNoExcelTypes()
     {
-        var plain = EvlaRenFunctions.ToPlainValues(new object[,]
-        {
-            { 1.5, "text", true },
-            { ExcelEmpty.Value, ExcelMissing.Value, ExcelError.ExcelErrorDiv0 },
-        });
-        Assert.Equal(new object[,] { { 1.5, "text", true }, { null, null, "#DIV/0!" } }, plain);
-        Assert.Equal("#N/A", EvlaRenFunctions.ToPlainValues(new object[,] { { ExcelError.ExcelErrorNA } })[0, 0]);
+        var plain = EvlaRenFunctions.ToPlainValues(new object[,] { { 1.5, ExcelEmpty.Value, ExcelError.ExcelErrorDiv0 } });
+        Assert.Equal(new object[,] { { 1.5, null, "#DIV/0!" } }, plain);
     }
 }

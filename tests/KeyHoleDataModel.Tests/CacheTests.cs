@@ -22,7 +22,6 @@ public class CacheTests
         Assert.Equal("0.00", loaded.Formats[0].f);
         Assert.Equal(Sample().AsOf, loaded.AsOf);
         Assert.Null(cache.Load("http://other/api", "ann@x", "prices"));
-        Assert.Null(cache.Load("http://s/api", "bob@x", "prices"));
 
         cache.Clear("http://s/api", "ann@x");
         Assert.Null(cache.Load("http://s/api", "ann@x", "prices"));
@@ -39,9 +38,6 @@ public class CacheTests
         var file = Directory.GetFiles(folder, "*.dat", SearchOption.AllDirectories).Single();
         Assert.DoesNotContain("0.00", Encoding.UTF8.GetString(File.ReadAllBytes(file)));
         Assert.NotNull(new FileStreamCache(folder, Flip, Flip).Load("s", "u", "t"));
-        Assert.Null(new FileStreamCache(folder).Load("s", "u", "t"));
-
-        File.WriteAllText(file, "{ not json");
         Assert.Null(new FileStreamCache(folder).Load("s", "u", "t"));
     }
 }

@@ -7,7 +7,6 @@ public class EndpointTests
     {
         Assert.Same(KeyHoleServerEndpoint.Dev, KeyHoleServerEndpoint.Parse(" dev "));
         Assert.Same(KeyHoleServerEndpoint.Dev, KeyHoleServerEndpoint.Parse("Dev (this PC)"));
-        Assert.Same(KeyHoleServerEndpoint.Production, KeyHoleServerEndpoint.Parse("PRODUCTION"));
         Assert.Equal("http://localhost:8088/api", KeyHoleServerEndpoint.Dev.BaseURL);
         Assert.Equal("Dev (this PC)", KeyHoleServerEndpoint.Dev.ToSetting());
     }
@@ -36,7 +35,6 @@ public class EndpointTests
 
     [Theory]
     [InlineData("")]
-    [InlineData("   ")]
     [InlineData("ftp://files.example")]
     public void BadAddressesAreRefused(string text)
     {

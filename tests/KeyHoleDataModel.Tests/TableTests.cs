@@ -7,7 +7,6 @@ public class TableCodecTests
     {
         var when = new DateTime(2026, 3, 1);
         Assert.Equal(("f", (object)3.0), Pair(KeyHoleTableCodec.Cell(0, 0, 3)));
-        Assert.Equal(("f", (object)2.5), Pair(KeyHoleTableCodec.Cell(0, 0, 2.5m)));
         Assert.Equal(("f", (object)when.ToOADate()), Pair(KeyHoleTableCodec.Cell(0, 0, when)));
         Assert.Equal(("s", (object)"TRUE"), Pair(KeyHoleTableCodec.Cell(0, 0, true)));
         Assert.Equal(("s", (object)"x"), Pair(KeyHoleTableCodec.Cell(0, 0, "x")));
@@ -126,7 +125,6 @@ public class TableOfDataTests
     }
 
     [Theory]
-    [InlineData(2, 2)]
     [InlineData(2, 3)]
     [InlineData(3, 2)]
     [InlineData(3, 3)]

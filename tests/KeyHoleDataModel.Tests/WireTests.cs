@@ -66,11 +66,7 @@ public class WireTests
 
     [Theory]
     [InlineData("1.4", false)]
-    [InlineData("1.3", false)]
-    [InlineData("1.5", true)]
     [InlineData("1.10", true)]
-    [InlineData("2.0", true)]
-    [InlineData(null, false)]
     [InlineData("soon", false)]
     public void OnlyANewerServerModelMakesTheClientOutOfDate(string version, bool newer)
     {

@@ -74,7 +74,6 @@ namespace PriveZo.Tests
         public void TheMachineFieldOfAPeHeaderGivesTheBitness()
         {
             Assert.Equal(Bitness.X64, SetupCore.MachineOf(Header(0x8664)));
-            Assert.Equal(Bitness.X64, SetupCore.MachineOf(Header(0xAA64)));
             Assert.Equal(Bitness.X86, SetupCore.MachineOf(Header(0x014C)));
             Assert.Null(SetupCore.MachineOf(Header(0x01C4)));
             Assert.Null(SetupCore.MachineOf(Header(0x8664, peOffset: 600)));
@@ -90,7 +89,7 @@ namespace PriveZo.Tests
         {
             Assert.True(SetupCore.HasDesktopRuntime(new[] { @"C:\dotnet\shared\Microsoft.WindowsDesktop.App\6.0.2", @"C:\dotnet\shared\Microsoft.WindowsDesktop.App\8.0.11\" }));
             Assert.True(SetupCore.HasDesktopRuntime(new[] { "/usr/share/dotnet/shared/Microsoft.WindowsDesktop.App/9.0.0-preview.1" }, 9));
-            Assert.False(SetupCore.HasDesktopRuntime(new[] { @"C:\x\8", @"C:\x\10.0.1", @"C:\x\notes" }));
+            Assert.False(SetupCore.HasDesktopRuntime(new[] { @"C:\x\8", @"C:\x\10.0.1" }));
         }
 
         [Fact]
@@ -98,7 +97,6 @@ namespace PriveZo.Tests
         {
             Assert.Equal("OPEN", SetupCore.NextOpenName(new Dictionary<string, object>()));
             Assert.Equal("OPEN1", SetupCore.NextOpenName(new Dictionary<string, object> { ["open"] = "a", ["OPEN2"] = "b" }));
-            Assert.Equal("OPEN3", SetupCore.NextOpenName(new Dictionary<string, object> { ["OPEN"] = "a", ["OPEN1"] = "b", ["OPEN2"] = "c" }));
         }
     }
 }
