@@ -64,6 +64,15 @@ public class WireTests
         Assert.Equal(PayloadType.HeartBeatType, KeyHoleWebSocketUtilities.MakeWebSocketData(new HeartBeat()).type);
     }
 
+    [Fact]
+    public void AHeartbeatEchoesTheServersNumberAndTime()
+    {
+        var socket = new KeyHoleWebSocket("ann", "pw", KeyHoleServerEndpoint.Dev);
+        socket.YourHeartBeat = new HeartBeat { MySeqNumber = 7, MyCurrentDateTime = 1700000000, YourSeqNumber = 2, YourCurrentDateTime = 1600000000 };
+        var beat = socket.MakeHeartBeat();
+        Assert.Equal((7L, 1700000000L), (beat.YourSeqNumber, beat.YourCurrentDateTime));
+    }
+
     [Theory]
     [InlineData("1.4", false)]
     [InlineData("1.10", true)]

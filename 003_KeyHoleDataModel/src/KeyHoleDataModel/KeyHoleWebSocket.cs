@@ -1032,8 +1032,9 @@ namespace KeyHoleDataModel
                 BytesSent = this.BytesSent,
                 BytesReceived = this.BytesReceived,
                 MySeqNumber = this.MySeqNumber,
-                YourSeqNumber = YourHeartBeat?.YourSeqNumber ?? 0,
-                YourCurrentDateTime = YourHeartBeat?.YourCurrentDateTime ?? 0
+                // The server's own number and time, from the newest heartbeat it sent.
+                YourSeqNumber = YourHeartBeat?.MySeqNumber ?? 0,
+                YourCurrentDateTime = YourHeartBeat?.MyCurrentDateTime ?? 0
             };
             // Incremented after the copy, so the heartbeat carries the number before this call;
             // the first one carries 0.
