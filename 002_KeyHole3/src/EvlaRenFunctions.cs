@@ -264,15 +264,15 @@ internal sealed class HubTextObservable : IExcelObservable
         object gate = new object();
         Action handler = () =>
         {
-            string text = _text();
             lock (gate)
             {
-                // The comparison and update of last share one lock, so two status events on
-                // different threads cannot both send the same text.
+                // The text is read, compared and sent under one lock, so two status events on
+                // different threads cannot both send the same text, nor send an older text last.
+                string text = _text();
                 if (text == last) return;
                 last = text;
+                observer.OnNext(text);
             }
-            observer.OnNext(text);
         };
         Hub.StatusChanged += handler;
         // The dispose action runs when Excel drops the observable; for XLS.PUBLISH it is what

@@ -139,6 +139,8 @@ internal sealed class FindStreamForm : Form
     {
         var match = Selected;
         if (match == null) { return; }
+        // The row is held from here, since the selection can change while the request is out.
+        var item = _results.SelectedItems[0];
         SetBusy(true);
         try
         {
@@ -149,7 +151,7 @@ internal sealed class FindStreamForm : Form
             // The match is updated in place so the button state follows the new status without a
             // fresh search.
             match.state = r.state;
-            _results.SelectedItems[0].SubItems[2].Text =
+            item.SubItems[2].Text =
                 StateText.TryGetValue(r.state ?? "", out var text) ? text : r.state ?? "";
             // The form closes with OK only when a stream id came back, so the caller can open that
             // stream.

@@ -44,8 +44,8 @@ namespace KeyHole3.Forms
             _channel.Text = sel.Sheet;
             _range.Text = sel.Address;
             // The default formula cell is one column past the range's right edge, on its first
-            // row: a range at column 2 that is 3 columns wide suggests column 6.
-            _cell.Text = ExcelOps.ColumnName(sel.Column + sel.Columns + 1) + sel.Row;
+            // row: a range at column 2 that is 3 columns wide suggests column 5.
+            _cell.Text = ExcelOps.ColumnName(sel.Column + sel.Columns) + sel.Row;
 
             _publish.Click += (s, e) => Publish();
         }

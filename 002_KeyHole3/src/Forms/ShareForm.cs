@@ -34,6 +34,9 @@ internal sealed class ShareForm : Form
     private readonly Label _message = FormLayout.Note();
 
     private List<StreamSummary> _mine = new();
+    // The hub's reply to the last action, which the people reload that follows shows in place of
+    // its own note.
+    private string? _reply;
 
     public ShareForm()
     {
@@ -124,6 +127,8 @@ internal sealed class ShareForm : Form
     private async Task LoadPeopleAsync()
     {
         var s = Current;
+        var reply = _reply;
+        _reply = null;
         // The list is cleared before the null check, so no stale people are left showing for a
         // stream that has gone.
         _people.Items.Clear();
@@ -144,7 +149,7 @@ internal sealed class ShareForm : Form
             foreach (var r in list.readers) Add(r.email, "Reader");
             foreach (var r in list.pending) Add(r.email, "Waiting for your approval");
             foreach (var r in list.invited) Add(r.email, "Invited (no account yet)");
-            _message.Text = _people.Items.Count == 0 ? "Nobody else can see this stream yet." : "";
+            _message.Text = reply ?? (_people.Items.Count == 0 ? "Nobody else can see this stream yet." : "");
         }
         finally
         {
@@ -190,7 +195,7 @@ internal sealed class ShareForm : Form
         try
         {
             var r = await Hub.ShareAsync(s.stream_id, email);
-            _message.Text = r.message;
+            _message.Text = _reply = r.message;
             if (r.success) _email.Text = string.Empty;
         }
         finally
@@ -214,7 +219,7 @@ internal sealed class ShareForm : Form
             // removing a reader.
             var request = new AccessRequest { stream_id = s.stream_id, email = p.Email, channel_name = s.channel_name };
             var r = approve ? await Hub.ApproveAsync(request) : await Hub.DeclineAsync(request);
-            _message.Text = r.message;
+            _message.Text = _reply = r.message;
         }
         finally
         {
@@ -240,6 +245,7 @@ internal sealed class ShareForm : Form
             // If the rename fails, the return skips reloading the streams. The finally block still
             // clears the busy state.
             if (!ok) return;
+            _reply = msg;
 
             // Offer to update the formulas in open workbooks.
             var fix = MessageBox.Show(this,
@@ -276,7 +282,7 @@ internal sealed class ShareForm : Form
         try
         {
             var (ok, msg) = await Hub.DeleteStreamAsync(s.stream_id);
-            _message.Text = ok ? "Deleted \"" + s.channel_name + "\"." : msg;
+            _message.Text = _reply = ok ? "Deleted \"" + s.channel_name + "\"." : msg;
         }
         finally
         {
