@@ -119,19 +119,22 @@ public class TableOfDataImpl
         return Rows * Cols;
     }
 
+    // The rows that only one of the two tables has: other's cells where other has them, and
+    // empty cells where only this table does.
     public List<TableElement> MakeEmptyCellDiiferencesByRows(TableOfDataImpl other)
     {
         List<TableElement> diffs = new List<TableElement>();
         for (int row = Math.Min(Rows, other.Rows); row < Math.Max(Rows, other.Rows); row++)
         {
-            for (int col = 0; col < other.Cols; col++)
+            for (int col = 0; col < (row < other.Rows ? other.Cols : Cols); col++)
             {
-                diffs.Add(other.Value(row, col));
+                diffs.Add(row < other.Rows ? other.Value(row, col) : make_TableElement(row, col, "", "e"));
             }
         }
         return diffs;
     }
 
+    // The same for the columns that only one of the two tables has, in the rows both have.
     public List<TableElement> MakeEmptyCellDiiferencesByCols(TableOfDataImpl other)
     {
         List<TableElement> diffs = new List<TableElement>();
@@ -139,7 +142,7 @@ public class TableOfDataImpl
         {
             for (int row = 0; row < Math.Min(Rows, other.Rows); row++)
             {
-                diffs.Add(other.Value(row, col));
+                diffs.Add(col < other.Cols ? other.Value(row, col) : make_TableElement(row, col, "", "e"));
             }
         }
         return diffs;
@@ -245,22 +248,8 @@ public class TableOfDataImpl
             }
 
         }
-        if (IsWider(other))
-        {
-            diffs.AddRange(MakeEmptyCellDiiferencesByRows(other));
-        }
-        else
-        {
-            diffs.AddRange(other.MakeEmptyCellDiiferencesByRows(this));
-        }
-        if (IsLonger(other))
-        {
-            diffs.AddRange(MakeEmptyCellDiiferencesByCols(other));
-        }
-        else
-        {
-            diffs.AddRange(other.MakeEmptyCellDiiferencesByCols(this));
-        }
+        diffs.AddRange(MakeEmptyCellDiiferencesByRows(other));
+        diffs.AddRange(MakeEmptyCellDiiferencesByCols(other));
         cellDifference.AddDifferences(diffs);
         return cellDifference;
     }
@@ -290,6 +279,10 @@ public class TableOfDataImpl
         for (int i = 0; i < new_rows; i++)
         {
             _data[i] = new TableElement[new_cols];
+            for (int j = 0; j < new_cols; j++)
+            {
+                _data[i][j] = make_TableElement(i, j, "", "e");
+            }
         }
         for (int i = 0; i < Math.Min(new_rows, source.Rows); i++)
         {

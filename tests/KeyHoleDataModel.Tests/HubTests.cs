@@ -42,6 +42,22 @@ public class HubTests : IClassFixture<TestServer>
     }
 
     [Fact]
+    public async Task AnotherAccountSigningInNoLongerShowsThePreviousAccountsTable()
+    {
+        using var hub = await _server.HubAsync("ann");
+        hub.Publish("ledger", new object[,] { { "ann's", 1.0 } });
+        await TestServer.Until(() => hub.PublishedStreamId("ledger").HasValue, "the stream id");
+        var id = hub.PublishedStreamId("ledger").Value.ToString();
+        object shown = null;
+        using var subscription = hub.Subscribe(id, value => shown = value);
+        await TestServer.Until(() => shown is object[,], "the table");
+
+        await hub.Manager.SignInAsync("bob", TestServer.Password);
+        await TestServer.Until(() => hub.ListenerState(id) == "Waiting for the owner's approval", "bob's access request");
+        Assert.Equal("Waiting for the stream's owner to approve access", shown);
+    }
+
+    [Fact]
     public async Task TheOwnerListensToItsOwnStreamByChannelName()
     {
         using var ann = await _server.HubAsync("ann");

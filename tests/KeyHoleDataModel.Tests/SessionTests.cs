@@ -43,8 +43,12 @@ public class SessionTests : IAsyncLifetime
         Assert.Equal("bob@example.org", resumed.Email);
         string endedWith = null;
         session.Ended += (_, code, _) => endedWith = code;
-        var ended = await Assert.ThrowsAsync<KeyHoleAuthException>(session.GetAccessTokenAsync);
+        // A second caller waiting behind the refused refresh finds the session cleared.
+        var refused = session.GetAccessTokenAsync();
+        var waiting = session.GetAccessTokenAsync();
+        var ended = await Assert.ThrowsAsync<KeyHoleAuthException>(() => refused);
         Assert.Equal(("invalid_token", "invalid_token", false), (ended.Code, endedWith, session.SignedIn));
+        Assert.Equal("not_authenticated", (await Assert.ThrowsAsync<KeyHoleAuthException>(() => waiting)).Code);
         Assert.True(resumed.SignedIn);
     }
 

@@ -147,6 +147,24 @@ public class TableOfDataTests
     }
 
     [Fact]
+    public void ADiffToASmallerTableEmptiesTheCellsThatAreGone()
+    {
+        var before = Range(new object[,] { { 1.0, "x", 3.0 }, { 2.0, "y", 4.0 }, { 5.0, "z", 6.0 } });
+        var diff = before.Diff(Range(new object[,] { { 1.0, "x" }, { 2.0, "y" } }));
+        Assert.Equal(new[] { (0, 2), (1, 2), (2, 0), (2, 1), (2, 2) }, diff.Differences().Select(e => (e.r, e.c)).OrderBy(p => p));
+        Assert.All(diff.Differences(), e => Assert.Equal("e", e.t));
+    }
+
+    [Fact]
+    public void AGrownTableHasEmptyCells()
+    {
+        var table = Range(new object[,] { { 1.0 } });
+        table.Modify_table(2, 2);
+        Assert.Equal("e", table.Value(1, 1).t);
+        Assert.Equal(3, table.Diff(Range(new object[,] { { 1.0, "x" }, { 2.0, "y" } })).Differences().Count);
+    }
+
+    [Fact]
     public void JsonRoundTripKeepsTheCells()
     {
         var table = Range(new object[,] { { 1.0, "x" }, { 2.0, "y" } });

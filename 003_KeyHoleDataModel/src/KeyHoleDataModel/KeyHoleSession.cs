@@ -135,8 +135,9 @@ public class KeyHoleSession
             throw new KeyHoleAuthException("not_authenticated", "Please sign in.");
 
         // Tokens are refreshed from two minutes before ExpiresAt: one expiring at 12:00 is
-        // refreshed by calls from 11:58 on.
-        if (DateTimeOffset.UtcNow < ExpiresAt - RefreshMargin)
+        // refreshed by calls from 11:58 on. The margin is added to now, as ExpiresAt is the
+        // minimum date once the session is cleared.
+        if (DateTimeOffset.UtcNow + RefreshMargin < ExpiresAt)
             return AccessToken;
 
         // One refresh at a time per session, so concurrent callers do not each spend the refresh
@@ -144,8 +145,11 @@ public class KeyHoleSession
         await _refreshLock.WaitAsync();
         try
         {
-            // Another caller may have refreshed while we waited.
-            if (DateTimeOffset.UtcNow < ExpiresAt - RefreshMargin)
+            // Another caller may have refreshed, or a refused refresh or a sign-out cleared the
+            // session, while we waited.
+            if (!SignedIn)
+                throw new KeyHoleAuthException("not_authenticated", "Please sign in.");
+            if (DateTimeOffset.UtcNow + RefreshMargin < ExpiresAt)
                 return AccessToken;
 
             var (reply, error) = await KeyHoleWebSocketUtilities.SendAsync<LoginMessage>(

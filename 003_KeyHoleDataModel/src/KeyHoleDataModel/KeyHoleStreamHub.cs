@@ -46,6 +46,10 @@ namespace KeyHoleDataModel
 
         private string CurrentCacheUser => Manager.Session?.Email ?? CacheUser;
 
+        // The account whose tables the listeners hold: the last one signed in, or CacheUser
+        // before anyone has.
+        private string _dataUser;
+
         public UserStatus LastStatus { get; private set; }
 
         /// <summary>
@@ -767,8 +771,12 @@ namespace KeyHoleDataModel
             // Old sockets are collected under the lock but closed after it is released, so slow
             // closes never hold up the hub.
             var old = new List<KeyHoleWebSocket>();
+            var cleared = new List<Action<object>>();
             lock (_lock)
             {
+                var user = Manager.Session?.Email;
+                bool switched = user != null && !string.Equals(user, _dataUser ?? CacheUser, StringComparison.OrdinalIgnoreCase);
+                if (user != null) _dataUser = user;
                 foreach (var p in _publishers.Values)
                 {
                     if (p.Socket != null) { _closedBytesSent += p.Socket.BytesSent; old.Add(p.Socket); }
@@ -787,6 +795,16 @@ namespace KeyHoleDataModel
                     l.Socket = null; l.StreamId = null;
                     l.State = SignedIn ? StreamState.Idle : StreamState.SignedOut;
                     l.RetryAt = DateTime.MinValue;
+                    // Another account signing in neither sees nor caches the previous one's
+                    // tables: they are dropped, and the subscribers are told so.
+                    if (switched && l.HasData)
+                    {
+                        l.Table.Clear();
+                        l.HasData = l.Cached = l.CacheDirty = false;
+                        l.AsOf = null;
+                        l.Message = "Connecting...";
+                        cleared.AddRange(l.Subscribers);
+                    }
                 }
                 // Access requests and live counts belong to the old account and must not show
                 // under the new one.
@@ -795,6 +813,7 @@ namespace KeyHoleDataModel
                 LastStatus = null;
             }
             foreach (var s in old) TaskHelpers.SafeFireAndForget(s.CloseConnection(1000), "CloseConnection on session change");
+            foreach (var callback in cleared) SafeCall(callback, "Connecting...");
             _nextStatus = DateTime.MinValue;
             Write(SignedIn ? $"Signed in as {Manager.Session!.Email} on {Manager.Server}" : "Signed out");
             RaiseStatusChanged();
@@ -1182,9 +1201,9 @@ namespace KeyHoleDataModel
             }
             string failure = "";
             KeyHoleWebSocket socket = null;
+            var session = Manager.Session;
             try
             {
-                var session = Manager.Session;
                 if (session == null || !session.SignedIn)
                 {
                     failure = "Not signed in";
@@ -1211,9 +1230,10 @@ namespace KeyHoleDataModel
             {
                 p.Busy = false;
                 // The socket is adopted only if this same Publisher object is still registered
-                // under its channel. StopPublishingAsync, a rename or Dispose may have removed or
-                // replaced it while the connect was awaiting.
-                if (socket != null && _publishers.TryGetValue(p.Channel, out var control) && ReferenceEquals(control, p))
+                // under its channel, and its session is still the current one. StopPublishingAsync,
+                // a rename or Dispose may have removed or replaced it, and a sign-out or account
+                // switch replaced the session, while the connect was awaiting.
+                if (socket != null && _publishers.TryGetValue(p.Channel, out var control) && ReferenceEquals(control, p) && session == Manager.Session)
                 {
                     p.Socket = socket;
                     p.StreamId = socket.StreamId;
@@ -1229,8 +1249,8 @@ namespace KeyHoleDataModel
                 }
                 else if (socket != null)
                 {
-                    // Stopped while connecting: close the newly opened
-                    // socket so the old publisher generation cannot linger.
+                    // Stopped, or signed out, while connecting: close the newly
+                    // opened socket so the old publisher generation cannot linger.
                     ReleaseLocalLock(p);
                     TaskHelpers.SafeFireAndForget(socket.CloseConnection(1000), "CloseConnection while connecting publisher " + p.Channel);
                 }
@@ -1263,9 +1283,9 @@ namespace KeyHoleDataModel
             StreamState state = StreamState.Failed;
             KeyHoleWebSocket socket = null;
             Guid? streamId = l.StreamId;
+            var session = Manager.Session;
             try
             {
-                var session = Manager.Session;
                 if (session == null || !session.SignedIn)
                 {
                     message = "Sign in to EvlaRen to listen";
@@ -1308,13 +1328,15 @@ namespace KeyHoleDataModel
             lock (_lock)
             {
                 l.Busy = false;
-                l.StreamId = streamId;
+                // A stream id resolved under an old session stays cleared.
+                if (session == Manager.Session) l.StreamId = streamId;
                 // The listener may have been unsubscribed, or replaced by a new one for the same
-                // reference, during the await. A socket opened for a listener that is no longer
-                // registered is closed instead of kept.
-                if (!_listeners.TryGetValue(l.Ref, out var current) || !ReferenceEquals(current, l))
+                // reference, or its session replaced by a sign-out or account switch, during the
+                // await. A socket opened for a listener that is no longer registered, or with an
+                // old session, is closed instead of kept.
+                if (!_listeners.TryGetValue(l.Ref, out var current) || !ReferenceEquals(current, l) || session != Manager.Session)
                 {
-                    // The listener was removed while connecting.
+                    // The listener was removed, or the session changed, while connecting.
                     if (socket != null) TaskHelpers.SafeFireAndForget(socket.CloseConnection(1000), "CloseConnection listener not wanted " + l.Ref);
                 }
                 else if (state == StreamState.Open)

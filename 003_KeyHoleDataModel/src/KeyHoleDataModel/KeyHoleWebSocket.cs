@@ -88,7 +88,8 @@ namespace KeyHoleDataModel
         {
             try
             {
-                if (!string.IsNullOrWhiteSpace(userMessage)) ReportError(userMessage);
+                // A normal close is a message, not an error.
+                if (!string.IsNullOrWhiteSpace(userMessage)) { if (logAsError) ReportError(userMessage); else ReportMessage(userMessage); }
                 if (logAsError)
                 {
                     if (ex is not null) Logger.Log(LogLevel.Error, $"{AddNote} websocket recovery: {userMessage}. Exception: {ex}");
@@ -938,7 +939,8 @@ namespace KeyHoleDataModel
             var signon = KeyHoleWebSocketUtilities.MakeSignonRequest(wcresponse, wcr.Action, accessToken);
             // The token is read before the task starts; later the connection task clears
             // _closeRequest, so it cannot be read again inside the lambda.
-            _connectionTask = Task.Run(() => RunConnectionAsync(signon, opened, _closeRequest.Token));
+            var closeToken = _closeRequest.Token;
+            _connectionTask = Task.Run(() => RunConnectionAsync(signon, opened, closeToken));
 
             // Bound the opening the same way RunConnectionAsync bounds its own connect.
             if (await Task.WhenAny(opened.Task, Task.Delay(OpenTimeout)) != opened.Task)

@@ -269,8 +269,12 @@ namespace KeyHoleDataModel
                 // Keep your UI event – it gets the raw text
                 MessageLogged?.Invoke(level, message);
 
-                _msLogger?.Log(MapToMsLogLevel(level), message);
-                _serilog?.Write(MapToSerilogLevel(level), message);
+                // Under the lock that rebuilds the sinks, so no message goes to a disposed one.
+                lock (_lock)
+                {
+                    _msLogger?.Log(MapToMsLogLevel(level), message);
+                    _serilog?.Write(MapToSerilogLevel(level), message);
+                }
             }
             catch { }
         }
