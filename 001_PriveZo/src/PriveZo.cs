@@ -127,7 +127,7 @@ namespace PriveZo
         }
 
         // -- Desktop runtime detection -------------------------------------
-        // Given the version folders under Microsoft.NETCore.App, is a desktop runtime there?
+        // Given the version folders under Microsoft.WindowsDesktop.App, is a desktop runtime there?
         public static bool HasDesktopRuntime(IEnumerable<string> installedVersionFolders, int major = RuntimeMajor)
         {
             // The last path segment is taken as the version. For example, "...\8.0.11\" gives
@@ -466,7 +466,7 @@ namespace PriveZo
             _uninstall.Visible = _setup.InstalledVersion != null;
             // Enter triggers Install only when installing is possible; otherwise it closes the
             // dialog.
-            AcceptButton = canInstall ? (IButtonControl)_install : _close;
+            AcceptButton = canInstall ? _install : _close;
         }
 
         Label Add(bool? good, string title, string detail)

@@ -103,8 +103,8 @@ namespace PriveZo
                 .Select(root => Path.Combine(root, "shared", "Microsoft.WindowsDesktop.App"))
                 .Where(Directory.Exists)
                 .SelectMany(folder => Directory.GetDirectories(folder));
-            // Each version folder of the desktop runtime is checked against major version 8.
-            return SetupCore.HasDesktopRuntime(versionFolders, 8);
+            // Each version folder of the desktop runtime is checked against the runtime's major version.
+            return SetupCore.HasDesktopRuntime(versionFolders, SetupCore.RuntimeMajor);
         }
 
         public static bool ExcelIsRunning()
