@@ -76,8 +76,7 @@ internal static class EvlaRen
         // The saved-session lookup below is keyed by this server, so a token saved for a different
         // base URL is not offered here.
         Hub.Log += AddLog;
-        var localLockFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EvlaRen", "locks");
-        Hub.LocalLockFolder = localLockFolder;
+        Hub.LocalLockFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EvlaRen", "locks");
         Hub.PublishingStopped += SignInPrompts.PublishingStopped;
         Logger.MessageLogged += (lvl, msg) => AddLog($"[{lvl}] {msg}");
         // Refresh the ribbon when the session, server or connection changes

@@ -173,7 +173,7 @@ public static class EvlaRenFunctions
         string key = stream.Trim();
         return ExcelAsyncUtil.Observe("XLS.LASTUPDATE", key, delegate
         {
-            return new StreamStateObservable(key, () => Hub.ListenerAsOf(key) is DateTime t ? (object)t.ToOADate() : (object)"No data yet");
+            return new StreamStateObservable(key, () => Hub.ListenerAsOf(key) is DateTime t ? (object)t.ToOADate() : "No data yet");
         });
     }
 
@@ -418,7 +418,7 @@ internal static class SignInPrompts
     /// Runs <paramref name="show"/> on Excel's main thread, at most one at a
     /// time, when Excel can take a dialog.
     /// </summary>
-    private static void RunOnExcel(string what, System.Action show)
+    private static void RunOnExcel(string what, Action show)
     {
         ExcelAsyncUtil.QueueAsMacro(delegate
         {

@@ -129,8 +129,7 @@ static class Formats
 
                     // The wait before the next check is twenty times as long as this one took,
                     // kept between ReadEvery and SlowestCheck.
-                    var under = Math.Clamp(sw.Elapsed.TotalSeconds * 20, ReadEvery.TotalSeconds, SlowestCheck.TotalSeconds);
-                    _checkEvery[channel] = TimeSpan.FromSeconds(under);
+                    _checkEvery[channel] = TimeSpan.FromSeconds(Math.Clamp(sw.Elapsed.TotalSeconds * 20, ReadEvery.TotalSeconds, SlowestCheck.TotalSeconds));
                 }
             }
             finally

@@ -54,11 +54,9 @@ namespace KeyHole3.Forms
                                                : buttons)
             {
                 var button = new Button { Text = buttonText };
-                // Copied to a local so each button's handler records its own id.
-                var choice = id;
                 // Choice stays "" if the window is closed without a button, which callers can tell
                 // apart from any button id.
-                button.Click += (s, e) => { Choice = choice; DialogResult = DialogResult.OK; Close(); };
+                button.Click += (s, e) => { Choice = id; DialogResult = DialogResult.OK; Close(); };
                 buttonControls.Add(button);
             }
             var bar = FormLayout.Buttons(buttonControls.ToArray());

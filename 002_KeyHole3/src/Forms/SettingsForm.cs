@@ -127,9 +127,9 @@ public class SettingsForm : Form
             // Only the values that were actually applied are stored. A rejected speed keeps the
             // saved value it had before.
             var s = EvlaRen.Store.LoadSettings();
-            if (newLevel.HasValue) s!.LoggingLevel = newLevel.ToString()!;
-            if (newSpeed.HasValue) s!.UpdateIntervalMs = newSpeed;
-            EvlaRen.Store.SaveSettings(s!);
+            if (newLevel.HasValue) s.LoggingLevel = newLevel.ToString();
+            if (newSpeed.HasValue) s.UpdateIntervalMs = newSpeed;
+            EvlaRen.Store.SaveSettings(s);
         }
         catch
         {
