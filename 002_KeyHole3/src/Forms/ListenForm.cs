@@ -95,7 +95,7 @@ namespace KeyHole3.Forms
             {
                 if (refresh) await EvlaRen.Hub.RefreshStatusAsync();
                 _streams.Items.Clear();
-                var streams = EvlaRen.Hub.LastStatus?.available_streams ?? new System.Collections.Generic.List<StreamGroup>();
+                var streams = EvlaRen.Hub.LastStatus?.available_streams ?? new List<StreamGroup>();
                 // The status can list one stream more than once, so entries are collapsed by
                 // stream id, keeping the first, then sorted by channel.
                 foreach (var g in streams
@@ -145,7 +145,7 @@ namespace KeyHole3.Forms
                 DialogResult = DialogResult.OK;
                 Close();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 _message.Text = "Could not write the formula: " + ex.Message;
             }

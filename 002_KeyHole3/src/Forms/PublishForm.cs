@@ -86,7 +86,7 @@ namespace KeyHole3.Forms
                 DialogResult = DialogResult.OK;
                 Close();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 _message.Text = "Could not write the formula: " + ex.Message;
             }

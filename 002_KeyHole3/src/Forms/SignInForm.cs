@@ -78,7 +78,7 @@ namespace KeyHole3.Forms
 
         private KeyHoleServerEndpoint SelectedServer() => IsCustom ? KeyHoleServerEndpoint.Parse(_custom.Text) : KeyHoleServerEndpoint.Parse(_server.SelectedItem as string);
 
-        private async System.Threading.Tasks.Task SignInAsync()
+        private async Task SignInAsync()
         {
             _message.Text = string.Empty;
             KeyHoleServerEndpoint server;
