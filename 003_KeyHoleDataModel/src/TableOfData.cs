@@ -57,8 +57,7 @@ public class TableOfData
         {
             throw new IndexOutOfRangeException();
         }
-        TableElement? return_value = _impl.ValueAtIndex(idx);
-        return return_value;
+        return _impl.ValueAtIndex(idx);
     }
 
     public void Modify_table(int new_rows, int new_cols)

@@ -121,7 +121,7 @@ public class TableOfDataImpl
 
     // The rows that only one of the two tables has: other's cells where other has them, and
     // empty cells where only this table does.
-    public List<TableElement> MakeEmptyCellDiiferencesByRows(TableOfDataImpl other)
+    public List<TableElement> MakeEmptyCellDifferencesByRows(TableOfDataImpl other)
     {
         List<TableElement> diffs = new List<TableElement>();
         for (int row = Math.Min(Rows, other.Rows); row < Math.Max(Rows, other.Rows); row++)
@@ -135,7 +135,7 @@ public class TableOfDataImpl
     }
 
     // The same for the columns that only one of the two tables has, in the rows both have.
-    public List<TableElement> MakeEmptyCellDiiferencesByCols(TableOfDataImpl other)
+    public List<TableElement> MakeEmptyCellDifferencesByCols(TableOfDataImpl other)
     {
         List<TableElement> diffs = new List<TableElement>();
         for (int col = Math.Min(Cols, other.Cols); col < Math.Max(Cols, other.Cols); col++)
@@ -156,14 +156,14 @@ public class TableOfDataImpl
         return JsonConvert.DeserializeObject<TableOfDataImpl>(json_string);
     }
 
-    public static int IndexToRow(int idx, int _rows, int _cols)
+    public static int IndexToRow(int idx, int rows, int cols)
     {
-        return idx / _cols;
+        return idx / cols;
     }
-    public static int IndexToCol(int idx, int _rows, int _cols)
+    public static int IndexToCol(int idx, int rows, int cols)
     {
-        int row = IndexToRow(idx, _rows, _cols);
-        return idx - (row * _cols);
+        int row = IndexToRow(idx, rows, cols);
+        return idx - (row * cols);
     }
 
     public TableElement ValueAtIndex(int idx)
@@ -192,7 +192,7 @@ public class TableOfDataImpl
         return _data[row][col];
     }
 
-    public bool IsWider(TableOfDataImpl other)
+    public bool IsShorter(TableOfDataImpl other)
     {
         return Rows < other.Rows;
     }
@@ -227,7 +227,7 @@ public class TableOfDataImpl
         return Convert.ToDouble(a, CultureInfo.InvariantCulture) == Convert.ToDouble(b, CultureInfo.InvariantCulture);
     }
 
-    public bool IsLonger(TableOfDataImpl other)
+    public bool IsNarrower(TableOfDataImpl other)
     {
         return Cols < other.Cols;
     }
@@ -248,8 +248,8 @@ public class TableOfDataImpl
             }
 
         }
-        diffs.AddRange(MakeEmptyCellDiiferencesByRows(other));
-        diffs.AddRange(MakeEmptyCellDiiferencesByCols(other));
+        diffs.AddRange(MakeEmptyCellDifferencesByRows(other));
+        diffs.AddRange(MakeEmptyCellDifferencesByCols(other));
         cellDifference.AddDifferences(diffs);
         return cellDifference;
     }
@@ -384,8 +384,7 @@ public class TableOfDataImpl
 
     public string SerializeJson()
     {
-        var jsonData = JsonConvert.SerializeObject(this);
-        return jsonData;
+        return JsonConvert.SerializeObject(this);
 
     }
 }
