@@ -92,7 +92,7 @@ public class KeyHoleSession
     public static async Task<(KeyHoleSession? Session, LoginMessage Reply)> ResumeAsync(string baseUrl, string refreshToken)
     {
         var (reply, error) = await KeyHoleWebSocketUtilities.SendAsync<LoginMessage>(
-            HttpMethod.Post, baseUrl, "refresh_token",
+            HttpMethod.Post, baseUrl, KeyHoleWebSocketUtilities.REFRESH_PATH,
             new RefreshRequest { refresh_token = refreshToken });
         if (reply == null)
             return (null, new LoginMessage { email = string.Empty, success = false, code = error.Code, message = error.Message });
@@ -112,7 +112,7 @@ public class KeyHoleSession
         // Never retried: each surface owns retry policy, and a retried login on a transport
         // glitch would count as repeated attempts against the server's email lockout.
         var (reply, error) = await KeyHoleWebSocketUtilities.SendAsync<LoginMessage>(
-            HttpMethod.Post, baseUrl, "login_api", request);
+            HttpMethod.Post, baseUrl, KeyHoleWebSocketUtilities.LOGIN_PATH, request);
 
         if (reply == null)
             return (null, new LoginMessage { email = emailOrUsername, success = false, code = error.Code, message = error.Message });
@@ -153,7 +153,7 @@ public class KeyHoleSession
                 return AccessToken;
 
             var (reply, error) = await KeyHoleWebSocketUtilities.SendAsync<LoginMessage>(
-                HttpMethod.Post, BaseURL, "refresh_token",
+                HttpMethod.Post, BaseURL, KeyHoleWebSocketUtilities.REFRESH_PATH,
                 new RefreshRequest { refresh_token = _refreshToken });
 
             // A transport failure leaves the session intact, so a later call can retry once the
@@ -185,7 +185,7 @@ public class KeyHoleSession
     public async Task SignOutAsync()
     {
         if (SignedIn)
-            await KeyHoleWebSocketUtilities.SendAsync<JObject>(HttpMethod.Post, BaseURL, "logout", null, AccessToken);
+            await KeyHoleWebSocketUtilities.SendAsync<JObject>(HttpMethod.Post, BaseURL, KeyHoleWebSocketUtilities.LOGOUT_PATH, null, AccessToken);
         Clear();
     }
 

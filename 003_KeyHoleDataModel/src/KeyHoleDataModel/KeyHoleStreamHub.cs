@@ -343,7 +343,7 @@ namespace KeyHoleDataModel
                 return "Error: the channel name must be 1-64 characters";
             // Checks the bounds before taking the lock. A null values array throws here rather
             // than being stored.
-            if (values.GetLength(0) > 1000 || values.GetLength(1) > 100)
+            if (values.GetLength(0) > KeyHoleTableCodec.MaxRows || values.GetLength(1) > KeyHoleTableCodec.MaxColumns)
                 return "Error: at most 1000 rows x 100 columns can be published";
             lock (_lock)
             {
@@ -750,9 +750,9 @@ namespace KeyHoleDataModel
             {
                 var token = await session.GetAccessTokenAsync();
                 var (value, detail) = await KeyHoleWebSocketUtilities.SendAsync<T>(method, Manager.Server.BaseURL, path, body, token);
-                // A null value means the call failed, and the detail's second item carries the
-                // message. The empty string marks success.
-                return (value, value == null ? detail.Item2 : "");
+                // A null value means the call failed, and the detail carries the message. The empty
+                // string marks success.
+                return (value, value == null ? detail.Message : "");
             }
             catch (KeyHoleAuthException ex)
             {
@@ -853,7 +853,7 @@ namespace KeyHoleDataModel
             // The status and access-request calls share one token fetched above, so one auth
             // failure ends the whole pass.
             var status = await KeyHoleWebSocketUtilities.Status(token, Manager.Server.BaseURL);
-            var sentRequests = await KeyHoleWebSocketUtilities.SendAsync<AccessRequestList>(HttpMethod.Get, Manager.Server.BaseURL, "access_requests", null, token);
+            var sentRequests = await KeyHoleWebSocketUtilities.SendAsync<AccessRequestList>(HttpMethod.Get, Manager.Server.BaseURL, KeyHoleWebSocketUtilities.ACCESS_REQUESTS, null, token);
             lock (_lock)
             {
                 if (!status.error)
@@ -867,7 +867,7 @@ namespace KeyHoleDataModel
                 }
                 // Access requests are replaced only on success. A failed call leaves the last
                 // known list in place.
-                if (sentRequests.Item1 != null) _requests = sentRequests.Item1.requests;
+                if (sentRequests.result != null) _requests = sentRequests.result.requests;
             }
             RaiseStatusChanged();
         }
@@ -925,7 +925,6 @@ namespace KeyHoleDataModel
             // ------------------------------------------------------------------
             List<Publisher> publishers;
             List<Listener> listeners;
-            DateTime now;
             var stopped = new List<(string, string)>();
             lock (_lock)
             {
@@ -935,7 +934,7 @@ namespace KeyHoleDataModel
                 publishers = _publishers.Values.ToList();
                 listeners = _listeners.Values.ToList();
             }
-            now = DateTime.UtcNow;
+            var now = DateTime.UtcNow;
 
             foreach (var p in publishers)
             {
@@ -955,7 +954,7 @@ namespace KeyHoleDataModel
                     // Close code 4009 is the server's sign that the channel was taken elsewhere.
                     // It is checked before the plain lost-connection branch below, because that
                     // branch would reconnect and take the channel straight back.
-                    if (p.State == StreamState.Open && p.Socket != null && !p.Socket.Connected && p.Socket.CloseCode == 4009)
+                    if (p.State == StreamState.Open && p.Socket != null && !p.Socket.Connected && p.Socket.CloseCode == KeyHoleWebSocket.PublisherReplacedCode)
                     {
                         // The server replaced this publisher: the
                         // channel now lives on another computer or in
@@ -1173,7 +1172,7 @@ namespace KeyHoleDataModel
                 // Formats ride only on the first piece, so a listener receives them once per
                 // change however many pieces follow.
                 if (start == 0 && formatsChanged) data.fmt = p.LatestFormats;
-                p.Socket.EnqueWrite(data);
+                p.Socket.EnqueueWrite(data);
             }
             // Sent holds the same array as Latest. This is sound because Publish always stores a
             // fresh clone in Latest, so a later Publish never changes what was sent.

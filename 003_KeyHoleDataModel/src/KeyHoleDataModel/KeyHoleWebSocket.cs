@@ -130,7 +130,7 @@ namespace KeyHoleDataModel
             try
             {
                 var data = KeyHoleWebSocketUtilities.Parse(messageBuffer, messageLength);
-                if (HandleRecievedMessage(data))
+                if (HandleReceivedMessage(data))
                     _RecvQueue.Enqueue(data);
             }
             catch (Exception ex)
@@ -163,7 +163,7 @@ namespace KeyHoleDataModel
                 try
                 {
                     connectTimeout.CancelAfter(OpenTimeout);
-                    await ws.ConnectAsync(new Uri(KeyHoleWebSocketUtilities.MakeURLWS(BaseWSURL, "stream")), KeyHoleNetwork.WebSocketInvoker, connectTimeout.Token);
+                    await ws.ConnectAsync(new Uri(KeyHoleWebSocketUtilities.MakeURLWS(BaseWSURL, KeyHoleWebSocketUtilities.STREAM_PATH)), KeyHoleNetwork.WebSocketInvoker, connectTimeout.Token);
                     // Sign-on is part of opening the connection - make it inside the budget.
                     await SendTextAsync(ws, JsonConvert.SerializeObject(signon), connectTimeout.Token);
                 }
@@ -239,8 +239,8 @@ namespace KeyHoleDataModel
                 // The inner message is added only when it says something the outer one does not,
                 // to avoid printing the same text twice.
                 var inner = ex.InnerException != null && ex.InnerException.Message != ex.Message ? " (" + ex.InnerException.Message + ")" : "";
-                var target = _connected ? "" : " connecting to " + KeyHoleWebSocketUtilities.MakeURLWS(BaseWSURL, "stream");
-                // 001: just reporting here without recovery leaves a half-initialized state (not connected but maybe "in progress"). Recover and give clear signal.
+                var target = _connected ? "" : " connecting to " + KeyHoleWebSocketUtilities.MakeURLWS(BaseWSURL, KeyHoleWebSocketUtilities.STREAM_PATH);
+                // Just reporting here without recovery leaves a half-initialized state (not connected but maybe "in progress"). Recover and give clear signal.
                 RecoverConnectionState($"Websocket failed{target}: {ex.Message}{inner}", ex, resetStream: true, clearQueues: true);
             }
             finally
@@ -411,7 +411,7 @@ namespace KeyHoleDataModel
             }
             catch (Exception ex)
             {
-                // 001: unexpected protocol/fault path - reset state instead of ReportError-only ("still working").
+                // Unexpected protocol/fault path - reset state instead of ReportError-only ("still working").
                 if (!stop.IsCancellationRequested)
                     RecoverConnectionState("Unexpected receive loop failure; connection reset", ex, resetStream: false, clearQueues: false, logAsError: true);
             }
@@ -515,7 +515,7 @@ namespace KeyHoleDataModel
         public HeartBeat? YourHeartBeat { get; set; }
         // Sequence numbers
         public int MySeqNumber { get; set; }
-        // Bytes sent and recieved - out of the box bandwidth use tracking for KeyHole; count as sent / as received
+        // Bytes sent and received - out of the box bandwidth use tracking for KeyHole; count as sent / as received
         public int BytesSent { get; set; }
         public int BytesReceived { get; set; }
 
@@ -617,20 +617,20 @@ namespace KeyHoleDataModel
 
         /// <param name="td">Table (Row / Row1 / Row2 / InfoRow) to send</param>
         /// <returns> Number in the transmit queue </returns>
-        public int EnqueWrite(TableData td) => EnqueueSend(KeyHoleWebSocketUtilities.MakeWebSocketData<TableData>(td));
+        public int EnqueueWrite(TableData td) => EnqueueSend(KeyHoleWebSocketUtilities.MakeWebSocketData<TableData>(td));
 
         /// <summary>
         /// Let a reader see the stream<para/>
         /// Use this to add more readers
         /// </summary>
         public static async Task<ReaderChangeResponse> AddReader(string reader_email, Guid stream_id, string accessToken, string BaseURL)
-          => await ChangeReader("add_reader", reader_email, stream_id, accessToken, BaseURL);
+          => await ChangeReader(KeyHoleWebSocketUtilities.ADD_READER, reader_email, stream_id, accessToken, BaseURL);
 
         /// <summary>
         /// Prevent the stream from showing to the listener/reader
         /// </summary>
         public static async Task<ReaderChangeResponse> RemoveReader(string reader_email, Guid stream_id, string accessToken, string BaseURL)
-          => await ChangeReader("remove_reader", reader_email, stream_id, accessToken, BaseURL);
+          => await ChangeReader(KeyHoleWebSocketUtilities.REMOVE_READER, reader_email, stream_id, accessToken, BaseURL);
 
         private static async Task<ReaderChangeResponse> ChangeReader(string path, string reader_email, Guid stream_id, string accessToken, string BaseURL)
         {
@@ -639,13 +639,13 @@ namespace KeyHoleDataModel
                 throw new ArgumentNullException("accessToken");
             }
             var reader = new ReaderChangeRequest { reader_email = reader_email, stream_id = stream_id };
-            var (response, apiException) = await KeyHoleWebSocketUtilities.SendAsync<ReaderChangeResponse>(HttpMethod.Put, BaseURL, path, reader, accessToken);
+            var (response, error) = await KeyHoleWebSocketUtilities.SendAsync<ReaderChangeResponse>(HttpMethod.Put, BaseURL, path, reader, accessToken);
             // With no response the error text from the request is returned as a failed result
             // instead of throwing.
             return response ?? new ReaderChangeResponse
             {
                 success = false,
-                message = apiException.Item2,
+                message = error.Message,
                 stream_id = stream_id,
                 reader_email = reader_email
             };
@@ -661,10 +661,10 @@ namespace KeyHoleDataModel
             {
                 return new List<AccessRequest>();
             }
-            var (result, apiException) = await KeyHoleWebSocketUtilities.SendAsync<AccessRequestList>(HttpMethod.Get, BaseURL, "access_requests", null, accessToken);
+            var (result, error) = await KeyHoleWebSocketUtilities.SendAsync<AccessRequestList>(HttpMethod.Get, BaseURL, KeyHoleWebSocketUtilities.ACCESS_REQUESTS, null, accessToken);
             if (result is null)
             {
-                ReportError(apiException.Item2);
+                ReportError(error.Message);
                 return new List<AccessRequest>();
             }
             return result.requests;
@@ -732,7 +732,7 @@ namespace KeyHoleDataModel
             _forceLoginRequired = 0;
             return true;
         }
-        // ----- helpers for 001 -----
+        // ----- helpers for a dropped connection -----
 
         private static bool IsSocketDisposedFailure(Exception ex)
         {
@@ -949,7 +949,7 @@ namespace KeyHoleDataModel
                 try { _closeRequest.Cancel(); } catch { }
                 RecoverConnectionState(
                   $"Timed out after {OpenTimeout.TotalSeconds:0} s waiting for the websocket to open " +
-                  $"({KeyHoleWebSocketUtilities.MakeURLWS(BaseWSURL, "stream")}) - the stream request worked, " +
+                  $"({KeyHoleWebSocketUtilities.MakeURLWS(BaseWSURL, KeyHoleWebSocketUtilities.STREAM_PATH)}) - the stream request worked, " +
                   "so something between here and the server is holding the websocket connection (a proxy, or 'localhost' reaching a different address: try 127.0.0.1)",
                   resetStream: true,
                   clearQueues: true,
@@ -987,7 +987,7 @@ namespace KeyHoleDataModel
             }
         }
 
-        private bool HandleRecievedMessage(WebSocketData msg)
+        private bool HandleReceivedMessage(WebSocketData msg)
         {
             switch (msg.type)
             {
