@@ -86,11 +86,11 @@ public sealed class FileStreamCache : IStreamCache
         {
             var path = FileFor(server, user, streamRef);
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            var sealed_ = _protect(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(table)));
+            var protectedBytes = _protect(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(table)));
             // Writing a temporary file and moving it over the target means a crash mid-write
             // leaves the previous copy readable.
             var tmp = path + ".tmp";
-            File.WriteAllBytes(tmp, sealed_);
+            File.WriteAllBytes(tmp, protectedBytes);
             File.Move(tmp, path, overwrite: true);
         }
     }

@@ -31,7 +31,7 @@ public sealed class KeyHoleServerEndpoint
     /// <summary>Production.</summary>
     public static KeyHoleServerEndpoint Production { get; } = new(
         "Production",
-        new UriBuilder("https", "app.service.example", -1, "api").Uri);
+        new UriBuilder("https", "app.service.example", -1, DefaultApiPath).Uri);
 
     /// <summary>Local development server on this PC.</summary>
     public static KeyHoleServerEndpoint Dev { get; } = new(
@@ -45,7 +45,7 @@ public sealed class KeyHoleServerEndpoint
     public string Name { get; }
 
     /// <summary>API root, e.g. http://localhost:8088/api.</summary>
-    public System.Uri ApiBase { get; }
+    public Uri ApiBase { get; }
 
     /// <summary>API root as a string, without trailing slash.</summary>
     public string BaseURL => ApiBase.GetLeftPart(UriPartial.Path).TrimEnd('/');

@@ -193,7 +193,7 @@ namespace KeyHoleDataModel
                         // same name that Probe and LogFilePath build. Fourteen retained files keep
                         // about two weeks.
                         cfg = cfg.WriteTo.File(
-                            path: Path.Combine(chosen, "evlaren-.log"),
+                            path: Path.Combine(chosen, FilePrefix + ".log"),
                             rollingInterval: RollingInterval.Day,
                             rollOnFileSizeLimit: false,
                             shared: true,
